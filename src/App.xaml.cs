@@ -130,6 +130,10 @@ public partial class App : Application
             var code = 0;
             try { await window.RunUiTestAsync(Path.GetFullPath(e.Args[1])); }
             catch (Exception ex) { code = 1; Directory.CreateDirectory(e.Args[1]); await File.WriteAllTextAsync(Path.Combine(e.Args[1], "ui-error.txt"), ex.ToString()); }
+            // The window closes in two passes (OnClosing); once it has closed, the process ends
+            // with the test's code.
+            ShutdownMode = ShutdownMode.OnExplicitShutdown;
+            window.Closed += (_, _) => Shutdown(code);
             window.Close();
         }
     }
