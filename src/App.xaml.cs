@@ -32,7 +32,7 @@ public partial class App : Application
             var code = 1;
             // Created before the try block so that error.txt can still be written if parsing or
             // capture fails.
-            var output = e.Args.Length > 2 ? Path.GetFullPath(e.Args[2]) : Path.GetFullPath("test-output");
+            var output = e.Args.Length > 2 && !e.Args[2].StartsWith("--") ? Path.GetFullPath(e.Args[2]) : Path.GetFullPath("test-output");
             Directory.CreateDirectory(output);
             try
             {

@@ -397,6 +397,7 @@ public partial class MainWindow : Window {
         };
         if (dialog.ShowDialog() != true) return;
         busy = true;
+        recorder = null;
         SetControls(false);
         RecordButton.IsEnabled = false;
         StateLabel.Text = "復元中";

@@ -250,8 +250,8 @@ public sealed class Recorder
             // holds, so a duplicate repeats the last capture.
             var pixels = new byte[o.Width * o.Height * 4];
             // epoch stays 0 until the first capture. audioFrames counts stereo sample frames
-            // already written to audio.f32.
-            long epoch = 0, audioFrames = 0;
+            // already written to audio.f32. checkedFrames is Frames at the last free-space check.
+            long epoch = 0, audioFrames = 0, checkedFrames = 0;
             const int audioChunk = 4800;                    // 100 ms at 48 kHz
             var pipe = process.StandardInput.BaseStream;
             Running = true;
@@ -360,8 +360,9 @@ public sealed class Recorder
                 MixAudio(Math.Max(0, Frames * 48000L / o.Fps - 24000L));
                 // Every five seconds of frames, the audio file is flushed and free space is
                 // checked. Recording stops below 512 MiB.
-                if (Frames % (o.Fps * 5) == 0)
+                if (Frames - checkedFrames >= o.Fps * 5)
                 {
+                    checkedFrames = Frames;
                     pcm?.Flush();
                     var storage = new DriveInfo(Path.GetPathRoot(o.Folder)!);
                     if (storage.AvailableFreeSpace < 512L * 1024 * 1024)
