@@ -11,7 +11,6 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.MemoryMappedFiles;
 using System.Runtime.InteropServices;
-using System.Runtime.CompilerServices;
 using NAudio.CoreAudioApi;
 using NAudio.Dsp;
 using NAudio.Wave;

@@ -8,7 +8,6 @@
  * and audio.f32 into the MP4. Because FinalizeAsync reads everything from the folder, it can also
  * re-save a leftover session later.
  */
-using FrameNote;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
@@ -291,8 +290,7 @@ public sealed class Recorder
                     }
                     // Written as raw floats in native byte order, which FinalizeAsync reads back
                     // as f32le at 48 kHz with 2 channels.
-                    pcm.Write(System.Runtime.InteropServices.MemoryMarshal
-                        .AsBytes(mix.AsSpan()));
+                    pcm.Write(MemoryMarshal.AsBytes(mix.AsSpan()));
                     audioFrames += count;
                 }
             }
@@ -336,7 +334,7 @@ public sealed class Recorder
                 }
                 var start = Stopwatch.GetTimestamp();
                 graphics.CopyFromScreen(o.X, o.Y, 0, 0, bitmap.Size,
-                System.Drawing.CopyPixelOperation.SourceCopy);
+                CopyPixelOperation.SourceCopy);
                 if (o.Cursor) NativeCursor.Draw(graphics, o.X, o.Y);
                 var end = Stopwatch.GetTimestamp();
                 // Timestamp the middle of the screen copy, not its start. This
