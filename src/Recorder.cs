@@ -76,8 +76,8 @@ public sealed class Recorder
         get
         {
             // The bundled copy first, then the PATH.
-            var paths = new[] { Path.Combine(AppContext.BaseDirectory, "tools", "ffmpeg.exe") };
-            foreach (var path in paths.Where(File.Exists)) return path;
+            var bundled = Path.Combine(AppContext.BaseDirectory, "tools", "ffmpeg.exe");
+            if (File.Exists(bundled)) return bundled;
             var pathVariable = Environment.GetEnvironmentVariable("PATH") ?? "";
             // Quotes around PATH entries are stripped. An empty entry makes Path.Combine return
             // just "ffmpeg.exe", which File.Exists resolves against the current directory.
@@ -180,7 +180,7 @@ public sealed class Recorder
             requestedName.Length == 0 ? "録画_" + id : requestedName);
         // session.json is written before any encoding, so FinalizeAsync can rebuild the output
         // path even if this process ends mid-recording.
-        var metadata = new SessionInfo(options, Output!);
+        var metadata = new SessionInfo(options, Output);
         await File.WriteAllTextAsync(Path.Combine(SessionFolder, "session.json"),
             JsonSerializer.Serialize(metadata, new JsonSerializerOptions { WriteIndented = true }));
         bool gpu = await HasNvenc();
