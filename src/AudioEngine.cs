@@ -271,7 +271,7 @@ public sealed class AudioEngine : IDisposable
             using var enumerator = new MMDeviceEnumerator();
             using var device = enumerator.GetDevice(id);
             using var client = device.AudioClient;
-            var format = WaveFormat.CreateIeeeFloatWaveFormat(48000, 2);
+            var format = WaveFormat.CreateIeeeFloatWaveFormat(TimelineAudio.Rate, 2);
             // Asks the shared-mode stream for 48 kHz stereo float with automatic conversion, so
             // Push always receives 48 kHz; the buffer duration is 1000000 × 100 ns = 100 ms.
             client.Initialize(AudioClientShareMode.Shared, AudioClientStreamFlags.Loopback | AudioClientStreamFlags.AutoConvertPcm | AudioClientStreamFlags.SrcDefaultQuality, 1000000, 0, format, Guid.Empty);
@@ -296,8 +296,8 @@ public sealed class AudioEngine : IDisposable
                             // With no valid device timestamp, the packet is assumed to have ended
                             // now, so its start is set one packet duration back.
                             if (position <= 0 || flags.HasFlag(AudioClientBufferFlags.TimestampError))
-                                qpc = Stopwatch.GetTimestamp() - (long)(frames * (double)Stopwatch.Frequency / 48000);
-                            SystemAudio.Push(samples, frames, 48000, qpc, true);
+                                qpc = Stopwatch.GetTimestamp() - (long)(frames * (double)Stopwatch.Frequency / TimelineAudio.Rate);
+                            SystemAudio.Push(samples, frames, TimelineAudio.Rate, qpc, true);
                         }
                         finally { capture.ReleaseBuffer(frames); }
                     }

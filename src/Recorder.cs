@@ -329,7 +329,7 @@ public sealed class Recorder
                         // Keeps audio written up to 24000 frames (half a second) behind the video,
                         // e.g. 300 frames at 30 fps gives 480000 − 24000 = 456000. The rest is
                         // written after stop.
-                        MixAudio(Math.Max(0, Frames * 48000L / o.Fps - 24000L));
+                        MixAudio(Math.Max(0, Frames * TimelineAudio.Rate / o.Fps - 24000L));
                     }
                 }
                 var start = Stopwatch.GetTimestamp();
@@ -355,7 +355,7 @@ public sealed class Recorder
                     throw new IOException("映像の保存処理が終了しました。encoder.log を確認してください。");
                 // Releases StartAsync after the first emitted frame. Later calls do nothing.
                 ready.TrySetResult();
-                MixAudio(Math.Max(0, Frames * 48000L / o.Fps - 24000L));
+                MixAudio(Math.Max(0, Frames * TimelineAudio.Rate / o.Fps - 24000L));
                 // Every five seconds of frames, the audio file is flushed and free space is
                 // checked. Recording stops below 512 MiB.
                 if (Frames - checkedFrames >= o.Fps * 5)
@@ -381,7 +381,7 @@ public sealed class Recorder
             // The final MixAudio writes audio to the exact video length, e.g. 900 frames at 30 fps
             // gives 1,440,000 frames.
             await Task.Delay(550);
-            MixAudio(Frames * 48000L / o.Fps);
+            MixAudio(Frames * TimelineAudio.Rate / o.Fps);
             pcm?.Dispose(); pcm = null;
             // If this throws, the session folder stays intact and can be finalized again later.
             await FinalizeAsync(SessionFolder!, KeepTemporaryFiles);
