@@ -257,11 +257,8 @@ public partial class MainWindow : Window {
                 (float)WindowsGain.Value / 100, (float)DawGain.Value / 100,
                 offset, Path.GetFullPath(FolderText.Text), CursorCheck.IsChecked == true,
                 QualityChoice.SelectedIndex == 1, FileNameText.Text);
-            busy = true;
-            SetControls(false);
             // Preferences are written only once every check has passed.
             SavePreferences();
-            RecordButton.IsEnabled = false;
             RecordButton.Content = "準備しています…";
             StateLabel.Text = "開始準備";
             MessageLabel.Text = "録画を準備しています。";
